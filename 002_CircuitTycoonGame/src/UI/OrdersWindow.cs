@@ -20,7 +20,7 @@ internal sealed class OrdersWindow : Window
     private static bool _activeTab;
     private readonly List<Action> _refresh = new();
 
-    public OrdersWindow(UIRoot ui, bool activeTab = false) : base(ui, "Customer Orders", resizable: true)
+    public OrdersWindow(UIRoot ui, bool activeTab = false) : base(ui, "Customer Orders", wide: true)
     {
         // A true argument forces the Active tab, but false leaves the last choice rather than
         // resetting to Offers.

@@ -467,7 +467,7 @@ namespace CircuitTycoon.Game.UI
             if (kb.escapeKey.wasPressedThisFrame)
             {
                 if (_window != null) CloseWindow(_window);
-                else if (Build != null && Build.Mode == BuildMode.None && Build.Selection.Count == 0 && Build.SelectedTruck == null) OpenWindow(new MenuWindow(this));
+                else if (Build != null && Build.Mode == ToolMode.Select && Build.Selection.Count == 0 && Build.SelectedTruck == null) OpenWindow(new MenuWindow(this));
             }
             if (kb.tabKey.wasPressedThisFrame) _bar.CycleTab(kb.leftShiftKey.isPressed || kb.rightShiftKey.isPressed ? -1 : 1);
             // Digits 1 to 9 map to hotslots 1 to 9, so index 0 is hotslot 1.

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CircuitTycoon.Game.Audio;
 using CircuitTycoon.Sim;
 using CircuitTycoon.Sim.Logistics;
 using UnityEngine;

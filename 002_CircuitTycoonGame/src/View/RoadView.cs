@@ -123,7 +123,7 @@ namespace CircuitTycoon.Game.View
             RingEastX = (float)southX1 + (RoadInner + RoadOuter) / 2f;
             var gate = default(GridPos);
             // FrontGate keeps its previous value whenever FrontGate reports false.
-            if (LandOutline.FrontGate(_game.Land, ref gate)) FrontGate = gate;
+            if (LandOutline.FrontGate(_game.Land, out gate)) FrontGate = gate;
 
             // Asphalt, a kerb outside it and a sidewalk inside it, all along the outline. The
             // kerb leaves a gap where the highway meets the road.

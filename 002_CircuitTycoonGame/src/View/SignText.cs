@@ -285,7 +285,7 @@ namespace CircuitTycoon.Game.View
                     p.Speed = stride * scale * Brisk;
                     p.WalkRate = Brisk;
                 }
-                if (p.Anim != null) { p.Anim.WalkRate(p.WalkRate); p.Anim.Play("Idle"); p.Anim.Randomize("Idle"); }
+                if (p.Anim != null) { p.Anim.WalkRate(p.WalkRate); p.Anim.Play("Idle", 0f); p.Anim.Randomize("Idle"); }
             }
             else
             {

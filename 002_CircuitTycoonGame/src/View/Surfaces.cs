@@ -208,7 +208,7 @@ namespace CircuitTycoon.Game.View
         /// </summary>
         public static Material FactoryFloor(Texture2D grid, int plotSize)
         {
-            var m = Palette.Pbr("FactoryFloor", Color.white, 0, smoothness: 0.5f);
+            var m = Palette.Pbr("FactoryFloor", Color.white, 0, smoothness: 0.5f, emission: 0f);
             Texture(m, Floor, new Color(0.33f, 0.34f, 0.36f), 1);
 
             // The floor set is tiled a whole number of times across the plot, at least once, so
@@ -277,7 +277,7 @@ namespace CircuitTycoon.Game.View
             // A cached material that Unity has destroyed compares equal to null, so it is rebuilt
             // instead of returned.
             if (Cache.TryGetValue(name, out var cached) && cached != null) return cached;
-            var m = Palette.Pbr("Ground_" + name, Color.white, 0, smoothness: 0.5f);
+            var m = Palette.Pbr("Ground_" + name, Color.white, 0, smoothness: 0.5f, emission: 0f);
             Texture(m, set, color, shade);
             // The cache is keyed by the name given, not by the set, so two grounds sharing a set
             // still get separate materials.

@@ -150,7 +150,7 @@ namespace CircuitTycoon.Game.View
       if (ModelLibrary.Instantiate("factory_entrance", holder) == null)
         Palette.Box("Entrance", holder, new Vector3(0, 0.95f, 0), new Vector3(3f, 1.9f, 0.26f), 0xD3D8DCu);
       // Door and the company sign.
-      FrontDoor.Attach(holder, openWest: false);
+      FrontDoor.Attach(holder, standalone: false);
       _sign = SignText.Attach(holder, _game.CompanyName);
     }
 
