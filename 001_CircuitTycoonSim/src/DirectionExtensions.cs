@@ -35,7 +35,7 @@ namespace CircuitTycoon.Sim
         public static bool IsVertical(this Direction d) => d == Direction.North || d == Direction.South;
 
         /// <summary>The direction from one tile to an edge neighbour, or null when they are not neighbours.</summary>
-        public static Direction? Between(GridPos from, GridPos to)
+        public static Direction? Between(this GridPos from, GridPos to)
         {
             var d = to - from;
             if (d.X == 0 && d.Y == 1) return Direction.North;

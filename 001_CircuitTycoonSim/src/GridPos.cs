@@ -13,8 +13,6 @@ namespace CircuitTycoon.Sim
         /// <summary>The 12×12 plot this tile lies in.</summary>
         public ChunkPos Chunk => new ChunkPos(SimConstants.FloorDiv(X, SimConstants.ChunkSize), SimConstants.FloorDiv(Y, SimConstants.ChunkSize));
 
-        public Direction? Between(GridPos to) => DirectionExtensions.Between(this, to);
-
         public static GridPos operator +(GridPos a, GridPos b) => new GridPos(a.X + b.X, a.Y + b.Y);
         public static GridPos operator -(GridPos a, GridPos b) => new GridPos(a.X - b.X, a.Y - b.Y);
         public static bool operator ==(GridPos a, GridPos b) => a.X == b.X && a.Y == b.Y;

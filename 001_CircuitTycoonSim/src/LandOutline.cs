@@ -8,6 +8,9 @@ namespace CircuitTycoon.Sim
     /// </summary>
     public static class LandOutline
     {
+        /// <summary>The side of one land extension (a plot) in tiles.</summary>
+        public const int ExtensionSize = SimConstants.ChunkSize;
+
         /// <summary>
         /// The tile of the starting plot's loading doorway; FrontGate uses it only while the tile
         /// is owned and the tile south of it is not.
