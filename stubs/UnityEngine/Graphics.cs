@@ -94,7 +94,7 @@ namespace UnityEngine
     {
         private Material[] _materials = new Material[0];
         private bool _instanced;
-        private readonly Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
+        private Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
 
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -144,6 +144,14 @@ namespace UnityEngine
                         new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f))));
                 return b;
             }
+        }
+
+        internal override Object CloneComponent()
+        {
+            var r = (Renderer)base.CloneComponent();
+            r._materials = (Material[])_materials.Clone();
+            r._blocks = new Dictionary<int, MaterialPropertyBlock>(_blocks);
+            return r;
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) =>

@@ -213,7 +213,7 @@ namespace UnityEngine
 
         internal virtual void Refresh() { }
 
-        internal Object CloneComponent() => base.Clone(null);
+        internal virtual Object CloneComponent() => base.Clone(null);
 
         internal override Object Clone(Transform parent, bool worldPositionStays = true)
         {

@@ -40,6 +40,8 @@ namespace CircuitTycoon.Sim.Economy
         public DayReport Today { get; internal set; } = new DayReport { Day = 1 };
         /// <summary>Closed days, oldest first.</summary>
         public List<DayReport> History { get; } = new List<DayReport>();
+        /// <summary>Everything ever earned from sales and customer orders.</summary>
+        public long LifetimeSales { get; internal set; }
 
         public bool CanAfford(long cents) => Cash >= cents;
 
@@ -48,6 +50,7 @@ namespace CircuitTycoon.Sim.Economy
         {
             Cash += cents;
             Today.ByCategory[(int)category] += cents;
+            if (cents > 0 && (category == LedgerCategory.Sales || category == LedgerCategory.CustomerOrders)) LifetimeSales += cents;
         }
     }
 }

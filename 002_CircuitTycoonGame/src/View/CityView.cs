@@ -39,7 +39,7 @@ namespace CircuitTycoon.Game.View
 
         // What stands along main street's south side, west to east, while there is room: S a shop,
         // O an office, P a car park with a driveway, H a house with its own.
-        const string Plan = "SSPOSPOHHH";
+        const string Plan = "SSPOSPOHH";
 
         static readonly string[] Stucco = {"M_city_stucco", "M_city_stucco_blue", "M_city_stucco_green", "M_city_stucco_pink"};
         static readonly uint[] StuccoColors = {0xE8D9B5u, 0xB9CFE0u, 0xC5DDB8u, 0xE9C3C8u};
@@ -310,14 +310,15 @@ namespace CircuitTycoon.Game.View
 
             // Three rows of racks behind the loading area, three shelves each. The crates are made
             // bottom shelf first, so the racks fill from the floor up.
-            float rx0 = x0 + 1f, rx1 = x1 - 1f;
-            var slots = Mathf.FloorToInt((rx1 - rx0) / 1.1f);
+            const int slots = 12;
+            float rx0 = x0 + 1f, rx1 = x1 - 1f, pitch = (rx1 - rx0) / slots;
             var rows = new[] {z1 - 4.5f, z1 - 8.5f, z1 - 12.5f};
             foreach (var z in rows)
             {
-                for (var k = 0; k <= slots; k += 4)
+                for (var k = 0; k <= 3; k++)
                     foreach (var side in new[] {-0.5f, 0.5f})
-                        Palette.Box("Upright", root, new Vector3(rx0 + k * 1.1f, 2.2f, z + side), new Vector3(0.1f, 4.4f, 0.1f), 0x3D6FA8u);
+                        Palette.Box("Upright", root, new Vector3(Mathf.Lerp(rx0, rx1, k / 3f), 2.2f, z + side),
+                            new Vector3(0.1f, 4.4f, 0.1f), 0x3D6FA8u);
                 for (var level = 0; level < 3; level++)
                     Palette.Box("Shelf", root, new Vector3((rx0 + rx1) / 2f, 0.1f + level * 1.4f, z),
                         new Vector3(rx1 - rx0, 0.08f, 1.1f), 0xD9772Bu);
@@ -326,7 +327,7 @@ namespace CircuitTycoon.Game.View
                 foreach (var z in rows)
                     for (var s = 0; s < slots; s++)
                     {
-                        var crate = Palette.Box("Crate", root, new Vector3(rx0 + (s + 0.5f) * 1.1f, 0.59f + level * 1.4f, z),
+                        var crate = Palette.Box("Crate", root, new Vector3(rx0 + (s + 0.5f) * pitch, 0.59f + level * 1.4f, z),
                             new Vector3(0.9f, 0.9f, 0.9f), 0xB58B57u);
                         crate.SetActive(false);
                         _crates.Add(crate);

@@ -34,6 +34,9 @@ namespace UnityEngine.UIElements
         private static long _now;
         internal readonly List<Item> items = new List<Item>();
 
+        // Items only exist in panels, so the scheduler joins the frame loop with the first panel.
+        static Panel() => PlayerLoop.AfterLateUpdate += () => Tick((long)(Time.unscaledTime * 1000f));
+
         public Panel()
         {
             visualTree = new VisualElement();
@@ -91,7 +94,14 @@ namespace UnityEngine.UIElements
                     _element.scheduled.Remove(this);
                 }
                 else _due = _now + Math.Max(_interval, 1);
-                _action();
+                try
+                {
+                    _action();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
             }
         }
     }

@@ -22,7 +22,16 @@ namespace UnityEngine.UIElements
             // A copy, so a callback that registers more callbacks doesn't break the loop.
             foreach (var (type, call, t) in _callbacks.ToArray())
             {
-                if (t == trickle && type == e.GetType()) call(e);
+                if (t != trickle || type != e.GetType()) continue;
+                // As in Unity, a failing callback is logged and the others still run.
+                try
+                {
+                    call(e);
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogException(ex);
+                }
             }
         }
     }

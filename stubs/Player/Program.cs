@@ -1,0 +1,192 @@
+// Stands in for the Unity player: plays Unity's part for the game's one scene, and no more. It
+// creates the GameRoot object and runs frames in real time until Application.Quit. Standard input
+// stands in for the mouse, the keyboard and the screen, one command a line, applied between frames:
+//   key NAME      press and release a key over one frame (f5, space, escape, digit1...; return too,
+//                 which only reaches the focused text field)
+//   down NAME / up NAME   hold / release a key, or the mouse's left or right button
+//   point X Z     move the mouse to the screen point of the ground point (X, 0, Z)
+//   click TEXT    click the first shown button whose text, else name, else inner label, is TEXT
+//   type TEXT     set the first shown text field's value, as typing would
+//   screen        print the text of the shown UI, indented by depth
+//   wait SECONDS  run frames for that long
+// The end of input quits as Application.Quit does. Toasts and Debug.Log lines go to standard output.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using CircuitTycoon.Game;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+namespace CircuitTycoon.Player
+{
+    internal static class Program
+    {
+        private const double FrameSeconds = 1.0 / 60.0;
+
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        private static readonly HashSet<Label> Toasted = new HashSet<Label>();
+        private static ButtonControl _tapped;
+        private static double _waitUntil;
+
+        private static void Main()
+        {
+            var input = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null) input.Add(line);
+                input.CompleteAdding();
+            }) { IsBackground = true }.Start();
+
+            // The scene holds one object; GameRoot.Awake builds everything else, the camera included.
+            new GameObject("GameRoot").AddComponent<GameRoot>();
+
+            double last = Clock.Elapsed.TotalSeconds;
+            while (!Application.QuitRequested)
+            {
+                // A tapped key is released after its one frame; the next commands wait for that.
+                _tapped?.Release();
+                _tapped = null;
+                while (_tapped == null && Clock.Elapsed.TotalSeconds >= _waitUntil && input.TryTake(out var line))
+                {
+                    try
+                    {
+                        Apply(line.Trim());
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogException(e);
+                    }
+                }
+                if (_tapped == null && Clock.Elapsed.TotalSeconds >= _waitUntil && input.IsCompleted) Application.Quit();
+                if (Application.QuitRequested) break;
+
+                double now = Clock.Elapsed.TotalSeconds;
+                PlayerLoop.RunFrame((float)(now - last));
+                last = now;
+                PrintToasts();
+                double rest = last + FrameSeconds - Clock.Elapsed.TotalSeconds;
+                if (rest > 0) Thread.Sleep(TimeSpan.FromSeconds(rest));
+            }
+            PlayerLoop.Quit();
+        }
+
+        private static void Apply(string line)
+        {
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space);
+            string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "":
+                    break;
+                case "key":
+                    var key = Keyboard.current.Key(arg);
+                    bool uiKey = Enum.TryParse(arg, true, out KeyCode code);
+                    if (key == null && !uiKey) throw new ArgumentException("no key " + arg);
+                    key?.Press();
+                    _tapped = key;
+                    // The focused text field hears the key too.
+                    if (uiKey) (Focused() as VisualElement)?.SendEvent(new KeyDownEvent { keyCode = code });
+                    break;
+                case "down":
+                case "up":
+                    var button = arg == "left" ? Mouse.current.leftButton : arg == "right" ? Mouse.current.rightButton : Keyboard.current.Key(arg);
+                    if (button == null) throw new ArgumentException("no key " + arg);
+                    if (verb == "down") button.Press();
+                    else button.Release();
+                    break;
+                case "point":
+                    var xz = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                    var screen = Camera.main.WorldToScreenPoint(new Vector3(xz[0], 0f, xz[1]));
+                    Mouse.current.MoveTo(new Vector2(screen.x, screen.y));
+                    break;
+                case "click":
+                    Click(arg);
+                    break;
+                case "type":
+                    var field = Shown().OfType<TextField>().FirstOrDefault() ?? throw new ArgumentException("no text field shown");
+                    field.Focus();
+                    field.value = arg;
+                    break;
+                case "screen":
+                    foreach (var doc in Documents()) Print(doc.rootVisualElement, 0);
+                    break;
+                case "wait":
+                    _waitUntil = Clock.Elapsed.TotalSeconds + double.Parse(arg, CultureInfo.InvariantCulture);
+                    break;
+                default:
+                    throw new ArgumentException("unknown command: " + line);
+            }
+        }
+
+        private static UIDocument[] Documents() => UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None);
+
+        private static Focusable Focused() =>
+            Documents().Select(d => d.rootVisualElement.panel?.focusController.focusedElement).FirstOrDefault(f => f != null);
+
+        /// <summary>The elements on screen, in tree order: in a document, with no undisplayed ancestor.</summary>
+        private static IEnumerable<VisualElement> Shown()
+        {
+            var all = new List<VisualElement>();
+            foreach (var doc in Documents()) doc.rootVisualElement.Query<VisualElement>().ForEach(all.Add);
+            return all.Where(e =>
+            {
+                for (var p = e; p != null; p = p.parent)
+                {
+                    if (p.resolvedStyle.display == DisplayStyle.None) return false;
+                }
+                return e.panel != null;
+            });
+        }
+
+        private static void Click(string text)
+        {
+            var buttons = Shown().OfType<Button>().ToList();
+            var b = buttons.FirstOrDefault(x => x.text == text)
+                ?? buttons.FirstOrDefault(x => x.name == text)
+                ?? buttons.FirstOrDefault(x => x.Query<Label>().Where(l => l.text == text && l.resolvedStyle.display != DisplayStyle.None).First() != null);
+            if (b == null) throw new ArgumentException("no button shown: " + text);
+            if (!b.enabledInHierarchy) Debug.Log("[Player] the button is disabled: " + text);
+            // What a mouse click on the button sends, in order.
+            b.SendEvent(new PointerDownEvent());
+            b.SendEvent(new PointerUpEvent());
+            b.SendEvent(new ClickEvent());
+        }
+
+        private static void Print(VisualElement e, int depth)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None) return;
+            string text = e switch
+            {
+                Button b => "[" + (b.text != "" || b.name == null ? b.text : "#" + b.name) + "]" + (b.enabledInHierarchy ? "" : " (disabled)"),
+                TextElement t => t.text,
+                TextField f => "text field: " + f.value,
+                Toggle t => (t.value ? "[x] " : "[ ] ") + t.label,
+                DropdownField d => d.label + ": " + d.value + " (v)",
+                Slider s => s.label + ": " + s.value.ToString("0.00", CultureInfo.InvariantCulture),
+                _ => null,
+            };
+            if (!string.IsNullOrEmpty(text)) Console.WriteLine(new string(' ', 2 * depth) + text.Replace("\n", " | "));
+            foreach (var c in e.Children()) Print(c, depth + 1);
+        }
+
+        /// <summary>Each new toast label is printed once, when it appears.</summary>
+        private static void PrintToasts()
+        {
+            Toasted.RemoveWhere(l => l.panel == null);
+            foreach (var doc in Documents())
+            {
+                doc.rootVisualElement.Query<Label>(className: "toast").ForEach(l =>
+                {
+                    if (Toasted.Add(l)) Console.WriteLine("[Toast] " + l.text);
+                });
+            }
+        }
+    }
+}

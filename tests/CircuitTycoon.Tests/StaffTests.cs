@@ -1,0 +1,64 @@
+using System.Linq;
+using CircuitTycoon.Sim;
+using CircuitTycoon.Sim.Machines;
+using Xunit;
+
+namespace CircuitTycoon.Tests
+{
+    public class StaffTests
+    {
+        [Fact]
+        public void HiringChargesTheWageAndAnAssignedAssemblerBuildsItsRecipe()
+        {
+            var g = GameState.NewGame(DefaultContent.Create());
+            var a = g.Applicants.First(x => x.Role == StaffRole.Assembler);
+            long cash = g.Finance.Cash;
+            Assert.True(g.Hire(a).Ok);
+            Assert.Equal(cash - a.Wage(g.Content), g.Finance.Cash);
+            Assert.Contains(a, g.Staff);
+            Assert.DoesNotContain(a, g.Applicants);
+
+            var bench = g.World.At<WorkbenchEntity>(GameState.StartingWorkbenchPos);
+            Assert.True(g.AssignToBench(a, bench).Ok);
+            Assert.Same(a, g.AssemblerAt(bench));
+            Assert.True(g.SetBenchRecipe(bench, "hand_simple_board").Ok);
+            foreach (var i in bench.StaffRecipe.Inputs) g.DebugAddStock(i.Item, i.Count * 2);
+            int built = 0;
+            g.StaffBuilt += (m, b, r) => built++;
+            for (int t = 0; t < 2 * (int)(g.Econ.AssemblerBaseTicks / a.SpeedFactor) + 4; t++) g.Step();
+
+            Assert.Equal(2, built);
+            Assert.Equal(2, a.Jobs);
+            Assert.Equal(2, g.Stockroom.Count("simple_board"));
+            Assert.Equal(0, g.Stockroom.Count("pcb_blank"));
+            Assert.False(bench.StaffWorking);
+        }
+
+        [Fact]
+        public void HandlerCartsPartsToAMachineAndItsOutputBack()
+        {
+            var g = GameState.NewGame(DefaultContent.Create());
+            g.DebugUnlockEverything();
+            Assert.True(g.Place("simple_assembler", new GridPos(2, 3), Direction.North, out var e).Ok);
+            var m = (Machine)e;
+            Assert.True(g.SetMachineRecipe(m, "assemble_speaker").Ok);
+            g.DebugAddStock("copper_wire", 20);
+            g.DebugAddStock("magnet", 10);
+            g.DebugAddStock("speaker_cone", 10);
+            Assert.True(g.HandlerCanReach(m));
+            g.DebugHire(StaffRole.Handler, 3);
+            var h = g.Staff.Single();
+
+            for (int t = 0; t < 300 && h.Cart != CartPhase.Outbound; t++) g.Step();
+            Assert.False(h.CartCollect);
+            Assert.True(h.CartCount > 0);
+            Assert.Equal(h.CartCount, g.IncomingToMachine(m, h.CartItem));
+
+            for (int t = 0; t < 20000 && g.Stockroom.Count("speaker") < 10; t++) g.Step();
+            Assert.Equal(10, m.CompletedCrafts);
+            Assert.Equal(10, g.Stockroom.Count("speaker"));
+            Assert.Equal(0, g.Stockroom.Count("magnet"));
+            Assert.True(h.Jobs >= 4);
+        }
+    }
+}
