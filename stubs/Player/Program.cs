@@ -5,7 +5,8 @@
 //                 which only reaches the focused text field)
 //   down NAME / up NAME   hold / release a key, or the mouse's left or right button
 //   point X Z     move the mouse to the screen point of the ground point (X, 0, Z)
-//   click TEXT    click the first shown button whose text, else name, else inner label, is TEXT
+//   click TEXT    click the first shown button whose text, else name, else inner label, is TEXT,
+//                 or else the toggle with that label
 //   type TEXT     set the first shown text field's value, as typing would
 //   screen        print the text of the shown UI, indented by depth
 //   wait SECONDS  run frames for that long
@@ -13,7 +14,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -28,7 +28,7 @@ namespace CircuitTycoon.Player
     {
         private const double FrameSeconds = 1.0 / 60.0;
 
-        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        private static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         private static readonly HashSet<Label> Toasted = new HashSet<Label>();
         private static ButtonControl _tapped;
         private static double _waitUntil;
@@ -52,11 +52,15 @@ namespace CircuitTycoon.Player
                 // A tapped key is released after its one frame; the next commands wait for that.
                 _tapped?.Release();
                 _tapped = null;
-                while (_tapped == null && Clock.Elapsed.TotalSeconds >= _waitUntil && input.TryTake(out var line))
+                while (_tapped == null && !Application.QuitRequested && Clock.Elapsed.TotalSeconds >= _waitUntil && input.TryTake(out var line))
                 {
                     try
                     {
                         Apply(line.Trim());
+                    }
+                    catch (ArgumentException e)
+                    {
+                        Console.WriteLine("[Player] " + e.Message);
                     }
                     catch (Exception e)
                     {
@@ -147,13 +151,15 @@ namespace CircuitTycoon.Player
 
         private static void Click(string text)
         {
-            var buttons = Shown().OfType<Button>().ToList();
-            var b = buttons.FirstOrDefault(x => x.text == text)
+            var shown = Shown().ToList();
+            var buttons = shown.OfType<Button>().ToList();
+            VisualElement b = buttons.FirstOrDefault(x => x.text == text)
                 ?? buttons.FirstOrDefault(x => x.name == text)
-                ?? buttons.FirstOrDefault(x => x.Query<Label>().Where(l => l.text == text && l.resolvedStyle.display != DisplayStyle.None).First() != null);
+                ?? buttons.FirstOrDefault(x => x.Query<Label>().Where(l => l.text == text && shown.Contains(l)).First() != null)
+                ?? (VisualElement)shown.OfType<Toggle>().FirstOrDefault(x => x.label == text);
             if (b == null) throw new ArgumentException("no button shown: " + text);
             if (!b.enabledInHierarchy) Debug.Log("[Player] the button is disabled: " + text);
-            // What a mouse click on the button sends, in order.
+            // What a mouse click sends, in order.
             b.SendEvent(new PointerDownEvent());
             b.SendEvent(new PointerUpEvent());
             b.SendEvent(new ClickEvent());

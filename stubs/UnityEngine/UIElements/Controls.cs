@@ -122,7 +122,10 @@ namespace UnityEngine.UIElements
 
     public class Toggle : BaseField<bool>
     {
-        public Toggle(string label) : base(label) { }
+        public Toggle(string label) : base(label)
+        {
+            RegisterCallback<ClickEvent>(_ => { if (enabledInHierarchy) value = !value; });
+        }
     }
 
     public class PopupField<T> : BaseField<T>
