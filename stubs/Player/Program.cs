@@ -50,8 +50,6 @@ namespace CircuitTycoon.Player
             while (!Application.QuitRequested)
             {
                 // A tapped key is released after its one frame; the next commands wait for that.
-                _tapped?.Release();
-                _tapped = null;
                 while (_tapped == null && !Application.QuitRequested && Clock.Elapsed.TotalSeconds >= _waitUntil && input.TryTake(out var line))
                 {
                     try
@@ -71,16 +69,24 @@ namespace CircuitTycoon.Player
                 if (Application.QuitRequested) break;
 
                 double now = Clock.Elapsed.TotalSeconds;
-                PlayerLoop.RunFrame((float)(now - last));
+                Frame((float)(now - last));
                 last = now;
-                PrintToasts();
                 double rest = last + FrameSeconds - Clock.Elapsed.TotalSeconds;
                 if (rest > 0) Thread.Sleep(TimeSpan.FromSeconds(rest));
             }
             PlayerLoop.Quit();
         }
 
-        private static void Apply(string line)
+        /// <summary>One frame: the engine's loop, then the new toasts; a tapped key is let go after it.</summary>
+        internal static void Frame(float dt)
+        {
+            PlayerLoop.RunFrame(dt);
+            PrintToasts();
+            _tapped?.Release();
+            _tapped = null;
+        }
+
+        internal static void Apply(string line)
         {
             int space = line.IndexOf(' ');
             string verb = space < 0 ? line : line.Substring(0, space);

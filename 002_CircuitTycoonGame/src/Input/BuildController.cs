@@ -469,15 +469,16 @@ namespace CircuitTycoon.Game.Input
 
         void Release(Ray ray, Vector2 screen, Entity under)
         {
-            _pressed = false;
             // A drag that panned the view is not a click.
-            if (_rig.LeftDragged || HoveredTile == null) return;
+            if (_rig.LeftDragged || HoveredTile == null) { _pressed = false; return; }
             var tile = HoveredTile.Value;
             bool moved = (screen - _pressPos).magnitude > CameraRig.DragThreshold;
+            // The run is read while the drag still counts as one.
+            var run = Mode == ToolMode.Build ? Run(tile) : null;
+            _pressed = false;
             switch (Mode)
             {
                 case ToolMode.Build:
-                    var run = Run(tile);
                     foreach (var (origin, facing) in run)
                     {
                         // A run passes over what is already built; a single piece says why it can't go.
