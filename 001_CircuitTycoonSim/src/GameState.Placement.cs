@@ -64,7 +64,7 @@ namespace CircuitTycoon.Sim
 
         /// <summary>Whether def fits at origin: on owned land and on tiles that are free or held by one of
         /// <paramref name="leaving"/>.</summary>
-        internal CommandResult CheckSite(BuildingDef def, GridPos origin, Direction facing, ICollection<Entity> leaving)
+        public CommandResult CheckSite(BuildingDef def, GridPos origin, Direction facing, ICollection<Entity> leaving)
         {
             foreach (var tile in Entity.Footprint(def, origin, facing))
             {

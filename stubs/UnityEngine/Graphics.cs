@@ -154,8 +154,11 @@ namespace UnityEngine
             return r;
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) =>
-            _blocks[materialIndex] = properties.Copy();
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            if (properties == null) _blocks.Remove(materialIndex);
+            else _blocks[materialIndex] = properties.Copy();
+        }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) =>
             properties.CopyFrom(_blocks.TryGetValue(materialIndex, out var b) ? b : new MaterialPropertyBlock());

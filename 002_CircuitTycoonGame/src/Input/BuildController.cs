@@ -110,7 +110,7 @@ namespace CircuitTycoon.Game.Input
             // Walk mode turns the tool off: the ghost, the hovers and their tooltips go with it.
             _pressed = false;
             HoveredTile = null;
-            if (_game != null) Hover(default, default, null, false);
+            if (_game != null) Hover(default, default, null, 0f, false);
             ClearGhost();
             if (_rig != null) _rig.AllowLeftDragPan = false;
         }
@@ -357,18 +357,6 @@ namespace CircuitTycoon.Game.Input
             return found;
         }
 
-        /// <summary>Whether def fits: on owned land, on tiles that are free or held by one of leaving.</summary>
-        bool Fits(BuildingDef def, GridPos origin, Direction facing, List<Entity> leaving)
-        {
-            foreach (var tile in Entity.Footprint(def, origin, facing))
-            {
-                if (!_game.Land.OwnsTile(tile)) return false;
-                var there = _game.World.At(tile);
-                if (there != null && (leaving == null || !leaving.Contains(there))) return false;
-            }
-            return true;
-        }
-
         // ---- input ------------------------------------------------------------------------------
 
         void Update()
@@ -383,10 +371,11 @@ namespace CircuitTycoon.Game.Input
             _rig.PointerOverUI = overUI;
             var ray = _rig.Camera.ScreenPointToRay(screen);
             HoveredTile = !overUI && _rig.GroundPoint(screen, out var ground) ? WorldMap.ToTile(ground) : (GridPos?)null;
-            var under = overUI ? null : BuildingUnder(ray);
+            float underAt = 0f;
+            var under = overUI ? null : BuildingUnder(ray, out underAt);
 
             bool picking = Mode == ToolMode.Select && !overUI;
-            Hover(ray, screen, picking && !_pressed ? under : null, picking);
+            Hover(ray, screen, picking ? under : null, underAt, picking);
             // A left-drag pans only from empty floor in Select, so it never steals a click or a box.
             _rig.AllowLeftDragPan = picking && !shift && under == null && _hoverTruck == null && _hoverItem == null && !_hoverSign;
 
@@ -546,14 +535,16 @@ namespace CircuitTycoon.Game.Input
 
         // ---- pointer picks ----------------------------------------------------------------------
 
-        /// <summary>The building the ray meets first. It is marched down from roof height, so a tall machine is
-        /// hit on its side and not only at its foot.</summary>
-        Entity BuildingUnder(Ray ray)
+        /// <summary>The building the ray meets first, and how far along the ray. It is marched down from roof
+        /// height, so a tall machine is hit on its side and not only at its foot.</summary>
+        Entity BuildingUnder(Ray ray, out float distance)
         {
+            distance = 0f;
             if (ray.direction.y > -0.01f) return null;
             for (float y = Mathf.Min(MaxTop, ray.origin.y); y >= 0f; y -= 0.1f)
             {
-                var e = _game.World.At(WorldMap.ToTile(ray.GetPoint((ray.origin.y - y) / -ray.direction.y)));
+                distance = (ray.origin.y - y) / -ray.direction.y;
+                var e = _game.World.At(WorldMap.ToTile(ray.GetPoint(distance)));
                 if (e == null) continue;
                 var view = _views.ViewOf(e);
                 if (y <= (view != null ? view.TopHeight : 1f)) return e;
@@ -563,7 +554,7 @@ namespace CircuitTycoon.Game.Input
 
         /// <summary>Hovers in Select: trucks light up, belt items, the sign and buildings get their tooltips.
         /// Each hover is raised every frame, to follow the pointer, and ended once.</summary>
-        void Hover(Ray ray, Vector2 screen, Entity building, bool picks)
+        void Hover(Ray ray, Vector2 screen, Entity building, float buildingAt, bool picks)
         {
             var root = GameRoot.Instance;
             var trucks = root != null ? root.Trucks : null;
@@ -572,8 +563,10 @@ namespace CircuitTycoon.Game.Input
             string item = null;
             Vector3 at = default;
             if (picks && truck == null && items != null) items.Pick(ray, out item, out at);
-            bool sign = picks && truck == null && item == null && HitsSign(ray);
-            if (truck != null || item != null || sign) building = null;
+            // The sign wins over a building only in front of it: with the view turned round it stands behind them.
+            bool sign = picks && truck == null && item == null && HitsSign(ray, out float signAt) && (building == null || signAt < buildingAt);
+            // A held button shows no building tooltip.
+            if (truck != null || item != null || sign || _pressed) building = null;
 
             if (truck != _hoverTruck)
             {
@@ -591,8 +584,9 @@ namespace CircuitTycoon.Game.Input
         }
 
         /// <summary>Whether the ray meets the company sign's board, through the BoxCollider it carries for this.</summary>
-        bool HitsSign(Ray ray)
+        bool HitsSign(Ray ray, out float distance)
         {
+            distance = 0f;
             if (_sign == null && Time.unscaledTime >= _signSearchAt)
             {
                 _sign = FindFirstObjectByType<SignText>();
@@ -617,6 +611,7 @@ namespace CircuitTycoon.Game.Input
                 far = Mathf.Min(far, Mathf.Max(t0, t1));
                 if (near > far) return false;
             }
+            distance = near;
             return true;
         }
 
@@ -633,12 +628,12 @@ namespace CircuitTycoon.Game.Input
             {
                 if (Mode == ToolMode.Build)
                     foreach (var (origin, facing) in Run(tile))
-                        _pieces.Add((Building, origin, facing, Fits(Building, origin, facing, null) ? ValidColor : InvalidColor));
+                        _pieces.Add((Building, origin, facing, _game.CheckSite(Building, origin, facing, null).Ok ? ValidColor : InvalidColor));
                 else if (Mode == ToolMode.Move)
                 {
                     var leaving = _held.Select(p => p.Entity).ToList();
                     foreach (var p in HeldAt(tile))
-                        _pieces.Add((p.Entity.Def, p.Origin, p.Facing, Fits(p.Entity.Def, p.Origin, p.Facing, leaving) ? ValidColor : InvalidColor));
+                        _pieces.Add((p.Entity.Def, p.Origin, p.Facing, _game.CheckSite(p.Entity.Def, p.Origin, p.Facing, leaving).Ok ? ValidColor : InvalidColor));
                 }
                 else if (Mode == ToolMode.Demolish) _doomed = under;
                 if (_pressed && (Mode == ToolMode.BoxSelect || (Mode == ToolMode.Select && _pressShift))) _box = (_pressTile, tile);
