@@ -60,5 +60,31 @@ namespace CircuitTycoon.Tests
             Assert.Equal(0, g.Stockroom.Count("magnet"));
             Assert.True(h.Jobs >= 4);
         }
+
+        [Fact]
+        public void SaveRoundTripKeepsStaffResearchOrdersAndLand()
+        {
+            var g = GameState.NewGame(DefaultContent.Create());
+            g.DebugGrantCash(Money.Dollars(10_000));
+            var hired = g.Applicants.First(a => a.Role == StaffRole.Assembler);
+            Assert.True(g.Hire(hired).Ok);
+            Assert.True(g.DebugInstantHandCraft("hand_simple_board", 3).Ok);
+            Assert.True(g.StartResearch("basic_automation").Ok);
+            for (int i = 0; i < 100; i++) g.Step();
+            var order = g.OrderOffers.First();
+            Assert.True(g.AcceptOrder(order).Ok);
+            Assert.True(g.BuyPlot(new ChunkPos(1, 0)).Ok);
+            Assert.True(g.RenameCompany("  Volt Works ").Ok);
+
+            var back = GameState.FromJson(g.Content, g.ToJson());
+
+            Assert.Equal(hired.Name, back.Staff.Single().Name);
+            Assert.Equal("basic_automation", back.Research.Active.Id);
+            Assert.Equal(g.Research.Progress, back.Research.Progress);
+            Assert.Equal(3, back.HandCraftedCount);
+            Assert.Equal(order.Id, back.ActiveOrders.Single().Id);
+            Assert.True(back.Land.Owns(new ChunkPos(1, 0)));
+            Assert.Equal("Volt Works", back.CompanyName);
+        }
     }
 }
