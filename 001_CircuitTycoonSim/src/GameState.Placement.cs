@@ -58,6 +58,8 @@ namespace CircuitTycoon.Sim
             Finance.Book(-def.Cost, LedgerCategory.Construction);
             entity = AddEntity(def, origin, facing, _nextEntityId++);
             if (entity is BeltEntity belt && def.Kind == BuildingKind.Underground) PairUnderground(belt);
+            // A machine with only one recipe picks it itself.
+            if (entity is Machine m && AvailableRecipesFor(def).Count() == 1) SetMachineRecipe(m, AvailableRecipesFor(def).First().Id);
             RebuildBelts();
             return CommandResult.Success;
         }

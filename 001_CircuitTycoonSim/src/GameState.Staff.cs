@@ -115,6 +115,8 @@ namespace CircuitTycoon.Sim
             {
                 if (GetEntity(m.AssignedTo) is WorkbenchEntity old) StopBench(old);
                 m.AssignedTo = bench.Id;
+                // A new bench builds the first hand recipe, as its panel shows, until told otherwise.
+                bench.StaffRecipe ??= HandRecipes.FirstOrDefault();
             }
             RaiseChanged(bench);
             return CommandResult.Success;

@@ -140,7 +140,7 @@ namespace CircuitTycoon.Player
         private static Focusable Focused() =>
             Documents().Select(d => d.rootVisualElement.panel?.focusController.focusedElement).FirstOrDefault(f => f != null);
 
-        /// <summary>The elements on screen, in tree order: in a document, with no undisplayed ancestor.</summary>
+        /// <summary>The elements on screen, in tree order: in a document, with no undisplayed or hidden ancestor.</summary>
         private static IEnumerable<VisualElement> Shown()
         {
             var all = new List<VisualElement>();
@@ -149,7 +149,7 @@ namespace CircuitTycoon.Player
             {
                 for (var p = e; p != null; p = p.parent)
                 {
-                    if (p.resolvedStyle.display == DisplayStyle.None) return false;
+                    if (p.resolvedStyle.display == DisplayStyle.None || p.style.visibility == Visibility.Hidden) return false;
                 }
                 return e.panel != null;
             });
@@ -173,7 +173,7 @@ namespace CircuitTycoon.Player
 
         private static void Print(VisualElement e, int depth)
         {
-            if (e.resolvedStyle.display == DisplayStyle.None) return;
+            if (e.resolvedStyle.display == DisplayStyle.None || e.style.visibility == Visibility.Hidden) return;
             string text = e switch
             {
                 Button b => "[" + (b.text != "" || b.name == null ? b.text : "#" + b.name) + "]" + (b.enabledInHierarchy ? "" : " (disabled)"),
@@ -194,10 +194,13 @@ namespace CircuitTycoon.Player
             Toasted.RemoveWhere(l => l.panel == null);
             foreach (var doc in Documents())
             {
+                var fresh = new List<Label>();
                 doc.rootVisualElement.Query<Label>(className: "toast").ForEach(l =>
                 {
-                    if (Toasted.Add(l)) Console.WriteLine("[Toast] " + l.text);
+                    if (Toasted.Add(l)) fresh.Add(l);
                 });
+                // The newest toast is inserted first, so the new ones print from the last.
+                for (int i = fresh.Count - 1; i >= 0; i--) Console.WriteLine("[Toast] " + fresh[i].text);
             }
         }
     }

@@ -14,6 +14,8 @@ namespace CircuitTycoon.Tests
             Assert.Null(Root.Game);
             Assert.Contains("[New Game]", Screen());
 
+            // The tutorial setting is a preference, kept from any scene test that ran before.
+            Root.TutorialOnNewGame = true;
             Do("click New Game");
             Assert.NotNull(Root.Game);
             var tick = Root.Game.Tick;

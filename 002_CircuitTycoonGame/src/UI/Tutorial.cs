@@ -52,7 +52,9 @@ namespace CircuitTycoon.Game.UI
         private readonly Label _text;
         private readonly Label _status;
         private readonly Button _next;
-        private GameState G => _ui.Game;
+        // The game it guides, kept: a load swaps _ui.Game before ending this tutorial, and End
+        // must not clear the loaded game's step.
+        private GameState G { get; }
         private VisualElement Root => _ui.RootElement;
         private int _index = -1;
 
@@ -79,6 +81,7 @@ namespace CircuitTycoon.Game.UI
         public Tutorial(UIRoot ui, int startStep = 0)
         {
             _ui = ui;
+            G = ui.Game;
             // The steps must exist before the jump menu is built, because MakeJumps looks up steps
             // by title in _steps.
             _steps = MakeSteps();
@@ -767,7 +770,8 @@ namespace CircuitTycoon.Game.UI
                     Done = () =>
                     {
                         var port = G.World.At<SellPort>(TutorialLayout.BuzzerPort.Origin);
-                        return port != null && port.ItemsSold + port.WaitingCount > 0;
+                        // The moved port has sold speakers already, so only a buzzer counts here.
+                        return port != null && (port.Waiting.ContainsKey(TutorialLayout.BuzzerItem) || G.TotalSold(TutorialLayout.BuzzerItem) > 0);
                     },
                 },
 
