@@ -6,7 +6,8 @@
 //   down NAME / up NAME   hold / release a key, or the mouse's left or right button
 //   point X Z     move the mouse to the screen point of the ground point (X, 0, Z)
 //   click TEXT    click the first shown button whose text, else name, else inner label, is TEXT,
-//                 or else the toggle with that label
+//                 or else the toggle with that label; `click ROW > TEXT` the one in the row of text ROW
+//   choose LABEL > ENTRY   pick an entry of the shown dropdown (or set the slider) with that label
 //   type TEXT     set the first shown text field's value, as typing would
 //   screen        print the text of the shown UI, indented by depth
 //   wait SECONDS  run frames for that long
@@ -119,6 +120,9 @@ namespace CircuitTycoon.Player
                 case "click":
                     Click(arg);
                     break;
+                case "choose":
+                    Choose(arg);
+                    break;
                 case "type":
                     var field = Shown().OfType<TextField>().FirstOrDefault() ?? throw new ArgumentException("no text field shown");
                     field.Focus();
@@ -155,14 +159,60 @@ namespace CircuitTycoon.Player
             });
         }
 
-        private static void Click(string text)
+        /// <summary>The shown elements, narrowed by `ROW > ` to the nearest ancestor of the text ROW that holds
+        /// one that fits.</summary>
+        private static List<VisualElement> Scope(ref string text, Func<List<VisualElement>, string, VisualElement> find)
         {
             var shown = Shown().ToList();
+            int cut = text.IndexOf(" > ", StringComparison.Ordinal);
+            if (cut < 0) return shown;
+            string row = text.Substring(0, cut), inner = text.Substring(cut + 3);
+            text = inner;
+            foreach (var anchor in shown.Where(e => e is TextElement t && t.text == row))
+                for (var p = anchor.parent; p != null; p = p.parent)
+                {
+                    var within = shown.Where(e => Ancestors(e).Contains(p)).ToList();
+                    if (find(within, inner) != null) return within;
+                }
+            throw new ArgumentException("no row shown: " + row);
+        }
+
+        private static IEnumerable<VisualElement> Ancestors(VisualElement e)
+        {
+            for (; e != null; e = e.parent) yield return e;
+        }
+
+        private static VisualElement FindButton(List<VisualElement> shown, string text)
+        {
             var buttons = shown.OfType<Button>().ToList();
-            VisualElement b = buttons.FirstOrDefault(x => x.text == text)
+            return buttons.FirstOrDefault(x => x.text == text)
                 ?? buttons.FirstOrDefault(x => x.name == text)
                 ?? buttons.FirstOrDefault(x => x.Query<Label>().Where(l => l.text == text && shown.Contains(l)).First() != null)
                 ?? (VisualElement)shown.OfType<Toggle>().FirstOrDefault(x => x.label == text);
+        }
+
+        private static void Choose(string arg)
+        {
+            int cut = arg.IndexOf(" > ", StringComparison.Ordinal);
+            if (cut < 0) throw new ArgumentException("choose LABEL > ENTRY");
+            string label = arg.Substring(0, cut), entry = arg.Substring(cut + 3);
+            var shown = Shown().ToList();
+            var dropdown = shown.OfType<DropdownField>().FirstOrDefault(d => d.label == label)
+                ?? shown.OfType<DropdownField>().FirstOrDefault(d => d.label == null && d.choices.Contains(entry));
+            if (dropdown != null)
+            {
+                if (!dropdown.choices.Contains(entry)) throw new ArgumentException($"no entry {entry} in {label}: " + string.Join(" | ", dropdown.choices));
+                dropdown.value = entry;
+                return;
+            }
+            var slider = shown.OfType<Slider>().FirstOrDefault(s => s.label == label) ?? throw new ArgumentException("no dropdown or slider shown: " + label);
+            slider.value = float.Parse(entry, CultureInfo.InvariantCulture);
+        }
+
+        private static void Click(string text)
+        {
+            var shown = Scope(ref text, FindButton);
+            VisualElement b = FindButton(shown, text);
             if (b == null) throw new ArgumentException("no button shown: " + text);
             if (!b.enabledInHierarchy) Debug.Log("[Player] the button is disabled: " + text);
             // What a mouse click sends, in order.
@@ -180,7 +230,7 @@ namespace CircuitTycoon.Player
                 TextElement t => t.text,
                 TextField f => "text field: " + f.value,
                 Toggle t => (t.value ? "[x] " : "[ ] ") + t.label,
-                DropdownField d => d.label + ": " + d.value + " (v)",
+                DropdownField d => d.label + ": " + d.value + " (v: " + string.Join(" | ", d.choices) + ")",
                 Slider s => s.label + ": " + s.value.ToString("0.00", CultureInfo.InvariantCulture),
                 _ => null,
             };

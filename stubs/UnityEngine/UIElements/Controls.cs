@@ -139,6 +139,7 @@ namespace UnityEngine.UIElements
         }
 
         public int index => _choices.IndexOf(value);
+        public List<T> choices => _choices;
     }
 
     public class DropdownField : PopupField<string>
