@@ -8,6 +8,8 @@
 //   click TEXT    click the first shown button whose text, else name, else inner label, is TEXT,
 //                 or else the toggle with that label; `click ROW > TEXT` the one in the row of text ROW
 //   choose LABEL > ENTRY   pick an entry of the shown dropdown (or set the slider) with that label
+//   drag A to B ...   press the mouse on the shown element A, move it over each next one and let go on the
+//                 last; elements by text as for click, or `.CLASS` for every shown element of the class
 //   type TEXT     set the first shown text field's value, as typing would
 //   screen        print the text of the shown UI, indented by depth
 //   wait SECONDS  run frames for that long
@@ -123,6 +125,9 @@ namespace CircuitTycoon.Player
                 case "choose":
                     Choose(arg);
                     break;
+                case "drag":
+                    Drag(arg);
+                    break;
                 case "type":
                     var field = Shown().OfType<TextField>().FirstOrDefault() ?? throw new ArgumentException("no text field shown");
                     field.Focus();
@@ -208,6 +213,35 @@ namespace CircuitTycoon.Player
             var slider = shown.OfType<Slider>().FirstOrDefault(s => s.label == label) ?? throw new ArgumentException("no dropdown or slider shown: " + label);
             slider.value = float.Parse(entry, CultureInfo.InvariantCulture);
         }
+
+        /// <summary>A drag across UI elements: the press, the moves and the release all go to the first one
+        /// that takes the pointer, at the centre of each element's placed rectangle.</summary>
+        private static void Drag(string arg)
+        {
+            var shown = Shown().ToList();
+            var path = new List<VisualElement>();
+            foreach (var part in arg.Split(" to "))
+            {
+                if (part.StartsWith(".")) path.AddRange(shown.Where(e => e.ClassListContains(part.Substring(1))));
+                else path.Add(FindButton(shown, part) ?? shown.FirstOrDefault(e => e is TextElement t && (t.text == part || t.text.StartsWith(part + " ")))
+                    ?? throw new ArgumentException("nothing shown: " + part));
+            }
+            if (path.Count == 0) throw new ArgumentException("nothing shown: " + arg);
+            var receiver = Ancestors(path[0]).First(e => e.pickingMode == PickingMode.Position);
+            var origin = Placed(receiver);
+            for (int i = 0; i <= path.Count; i++)
+            {
+                var at = Placed(path[Math.Min(i, path.Count - 1)]).center;
+                var local = at - new Vector2(origin.x, origin.y);
+                receiver.SendEvent(i == 0 ? new PointerDownEvent { position = at, localPosition = local }
+                    : i < path.Count ? new PointerMoveEvent { position = at, localPosition = local }
+                    : new PointerUpEvent { position = at, localPosition = local });
+            }
+        }
+
+        /// <summary>The rectangle of the element's nearest placed ancestor, or an empty one at the origin.</summary>
+        private static Rect Placed(VisualElement e) =>
+            Ancestors(e).Select(a => a.worldBound).FirstOrDefault(r => !float.IsNaN(r.x));
 
         private static void Click(string text)
         {

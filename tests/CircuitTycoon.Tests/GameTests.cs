@@ -48,5 +48,24 @@ namespace CircuitTycoon.Tests
             Do("key p");
             Assert.True(Shown());
         }
+
+        [Fact]
+        public void HandBuildAtTheWorkbenchByDraggingPartsAndSoldering()
+        {
+            NewGame();
+            foreach (var part in new[] { "pcb_blank", "timer_ic", "resistor", "resistor", "diode", "diode", "capacitor", "capacitor" })
+                Root.Game.DebugAddStock(part, 1);
+            Do("key escape");
+            Do("point 5 10.5");
+            Do("down left");
+            Do("up left");
+            Do("click Start building");
+            foreach (var (part, slot) in new[] { ("555 Timer IC", "U1"), ("Resistor", "R1"), ("Resistor", "R2"), ("Diode", "D1"), ("Diode", "D2"), ("Capacitor", "C1"), ("Capacitor", "C2") })
+                Do($"drag {part} to {slot}");
+            Assert.Equal(0, Root.Game.HandCraftedCount);
+            Do("drag .joint");
+            Assert.Equal(1, Root.Game.HandCraftedCount);
+            Assert.Equal(1, Root.Game.Stockroom.Count("simple_board"));
+        }
     }
 }

@@ -24,8 +24,8 @@ namespace UnityEngine.UIElements
     {
         public int button { get; internal set; }
         public int pointerId { get; internal set; }
-        public Vector3 position { get; internal set; }
-        public Vector3 localPosition { get; internal set; }
+        public Vector3 position { get; set; }
+        public Vector3 localPosition { get; set; }
     }
 
     public abstract class KeyboardEventBase<T> : EventBase where T : KeyboardEventBase<T>

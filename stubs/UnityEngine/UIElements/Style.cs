@@ -173,6 +173,12 @@ namespace UnityEngine.UIElements
     /// <summary>The values set on one element.</summary>
     internal sealed class InlineStyle : IStyle
     {
+        private StyleLength _left, _top;
+        private bool _hasLeft, _hasTop;
+
+        /// <summary>Whether left and top were given: the one placement known without a layout.</summary>
+        internal bool Placed => _hasLeft && _hasTop;
+
         public StyleBackground backgroundImage { get; set; }
         public StyleColor backgroundColor { get; set; }
         public StyleColor borderBottomColor { get; set; }
@@ -199,11 +205,11 @@ namespace UnityEngine.UIElements
         public StyleLength borderTopRightRadius { get; set; }
         public StyleLength bottom { get; set; }
         public StyleLength height { get; set; }
-        public StyleLength left { get; set; }
+        public StyleLength left { get => _left; set { _left = value; _hasLeft = value.keyword == StyleKeyword.Undefined; } }
         public StyleLength marginLeft { get; set; }
         public StyleLength marginTop { get; set; }
         public StyleLength right { get; set; }
-        public StyleLength top { get; set; }
+        public StyleLength top { get => _top; set { _top = value; _hasTop = value.keyword == StyleKeyword.Undefined; } }
         public StyleLength width { get; set; }
         public StyleRotate rotate { get; set; }
         public StyleScale scale { get; set; }

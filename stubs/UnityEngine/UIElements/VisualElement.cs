@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the UI Toolkit element tree, its callbacks and event dispatch,
-// queries and the per-element scheduler. There is no layout engine, so every rectangle is NaN.
+// queries and the per-element scheduler. There is no layout engine: only placed elements have a rectangle.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -81,9 +81,19 @@ namespace UnityEngine.UIElements
         /// <summary>Where Add, Insert, Clear, childCount and the indexer act; ScrollView moves it inward.</summary>
         public virtual VisualElement contentContainer => this;
 
-        // Nothing lays the tree out, so sizes are unknown (NaN), as in Unity before the first layout.
+        // Nothing lays the tree out, so sizes are unknown (NaN), as in Unity before the first layout. Only an
+        // element placed by its inline left and top has a world rectangle: that one, sized by its inline
+        // width and height, inside its parent's (or the panel's origin where the parent's is unknown).
         public Rect layout => NoLayout;
-        public Rect worldBound => NoLayout;
+        public Rect worldBound
+        {
+            get
+            {
+                if (!_style.Placed) return NoLayout;
+                var at = parent == null || float.IsNaN(parent.worldBound.x) ? new Rect() : parent.worldBound;
+                return new Rect(at.x + _style.left.value.value, at.y + _style.top.value.value, _style.width.value.value, _style.height.value.value);
+            }
+        }
         public Rect contentRect => NoLayout;
         public Vector2 WorldToLocal(Vector2 p) => p;
 
