@@ -132,10 +132,19 @@ namespace UnityEngine
         public static void SetString(string k, string v) { Data.Strings[k] = v; Save(); }
     }
 
-    /// No art ships with the headless build, so every load misses.
+    /// No art ships: the game's Resources folder, copied beside the program, holds only blank placeholders
+    /// for the models a job needs. A placeholder model loads as an empty game object, kept out of the scene as
+    /// an asset is; every other load misses.
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
+        public static T Load<T>(string path) where T : Object
+        {
+            if (typeof(T) != typeof(GameObject) || !File.Exists(Path.Combine(AppContext.BaseDirectory, "Resources", path + ".prefab")))
+                return null;
+            var asset = new GameObject(Path.GetFileName(path));
+            GameObject.Live.Remove(asset);
+            return (T)(Object)asset;
+        }
     }
 
     public class TextAsset : Object

@@ -23,6 +23,20 @@ namespace CircuitTycoon.Tests
         }
 
         [Fact]
+        public void CarsAndPedestriansRunThroughTheTown()
+        {
+            NewGame();
+            Frames(5);
+            var movers = new Component[] { UnityEngine.Object.FindAnyObjectByType<Traffic>(), UnityEngine.Object.FindAnyObjectByType<Pedestrians>() }
+                .SelectMany(c => Enumerable.Range(0, c.transform.childCount).Select(i => c.transform.GetChild(i))).ToList();
+            var before = movers.Select(t => t.position).ToList();
+            Frames(60);
+            Assert.Contains(movers, t => t.parent.GetComponent<Traffic>() != null);
+            Assert.Contains(movers, t => t.parent.GetComponent<Pedestrians>() != null);
+            Assert.All(movers.Zip(before), m => Assert.NotEqual(m.Second, m.First.position));
+        }
+
+        [Fact]
         public void TransferToTheWarehouseDrivesATruckToItsStop()
         {
             NewGame();
