@@ -9,19 +9,24 @@ namespace CircuitTycoon.Sim
     public sealed partial class GameState
     {
         /// <summary>Whether an item pushed onto this belt can get somewhere that takes it: false for no
-        /// belt, or a run that ends in a receiver refusing it.</summary>
+        /// belt, or a run that ends in a receiver refusing it, or in a machine whose hopper has no room
+        /// for it counting those already on the way (so they never block the run).</summary>
         internal bool BeltWants(BeltEntity belt, string item)
         {
             var line = belt?.Line;
             var seen = new HashSet<TransportLine>();
+            int onTheWay = 0;
             while (line != null && seen.Add(line))
             {
+                for (int lane = 0; lane < 2; lane++) line.Lanes[lane].ForEach((i, _) => { if (i == item) onTheWay++; });
                 switch (line.OutputKind)
                 {
                     case LineOutputKind.LineStart:
                     case LineOutputKind.SideLoad:
                         line = line.OutputLine;
                         continue;
+                    case LineOutputKind.Receiver when line.OutputReceiver is Machine m:
+                        return m.Recipe != null && m.Recipe.Inputs.Any(i => i.Item == item && Machine.Get(m.Input, item) + onTheWay < Machine.InputLimit(i));
                     case LineOutputKind.Receiver:
                         return Takes(line.OutputReceiver as Entity, item);
                     default:
@@ -50,7 +55,9 @@ namespace CircuitTycoon.Sim
         internal bool TryInserterPickup(Inserter ins, out string item)
         {
             item = null;
-            Func<string, bool> accept = i => (ins.Filter == null || i == ins.Filter) && Takes(World.At(ins.DropTile), i);
+            var drop = World.At(ins.DropTile);
+            // A machine's hopper counts now: a held part it has no room for would keep the others out.
+            Func<string, bool> accept = i => (ins.Filter == null || i == ins.Filter) && (drop is Machine m ? m.Accepts(i) : Takes(drop, i));
             switch (World.At(ins.PickupTile))
             {
                 case BeltEntity b: return Belts.TryTakeFromTile(b, accept, out item);
@@ -126,6 +133,8 @@ namespace CircuitTycoon.Sim
             if (m.Recipe == recipe) return CommandResult.Success;
             ToStockroom(m.DrainAll());
             m.Recipe = recipe;
+            // Crafts count for the recipe they made (the demo's end and the rates read them so).
+            m.CompletedCrafts = 0;
             RaiseChanged(m);
             return CommandResult.Success;
         }

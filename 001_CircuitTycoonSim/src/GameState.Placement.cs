@@ -92,6 +92,8 @@ namespace CircuitTycoon.Sim
                     belt.Underground = UndergroundMode.Exit;
                     belt.Partner = b;
                     b.Partner = belt;
+                    RaiseChanged(b);
+                    RaiseChanged(belt);
                     return;
                 }
             }
@@ -117,7 +119,7 @@ namespace CircuitTycoon.Sim
                     break;
                 case BeltEntity b:
                     ToStockroom(Belts.TakeAllOnTile(b));
-                    if (b.Partner != null) b.Partner.Partner = null;
+                    if (b.Partner != null) { b.Partner.Partner = null; RaiseChanged(b.Partner); }
                     Belts.Unregister(b);
                     break;
             }

@@ -368,7 +368,8 @@ namespace CircuitTycoon.Sim
 
         public bool HandlerCanReach(Machine m) => PathTo(m) != null;
 
-        bool Walkable(GridPos p) => Land.OwnsTile(p) && World.IsFree(p);
+        /// <summary>Carts step over belts and go round everything else.</summary>
+        bool Walkable(GridPos p) => Land.OwnsTile(p) && (World.IsFree(p) || World.At(p) is Logistics.BeltEntity);
 
         static IEnumerable<GridPos> Around(Entity e)
         {

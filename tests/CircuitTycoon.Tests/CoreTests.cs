@@ -53,11 +53,12 @@ namespace CircuitTycoon.Tests
             var dock = (LoadingDock)Put(g, "loading_dock", 2, 7, Direction.South);
             for (int x = 2; x <= 6; x++) Put(g, "belt", x, 2, Direction.East);
             Assert.True(g.SetDockForRecipe(dock, "assemble_speaker").Ok);
-            Assert.True(g.BuyParts("copper_wire", 20, dock).Ok);
+            // More wire than its hopper holds: the inserter must not jam holding wire it can't drop.
+            Assert.True(g.BuyParts("copper_wire", 150, dock).Ok);
             Assert.True(g.BuyParts("magnet", 10, dock).Ok);
             Assert.True(g.BuyParts("speaker_cone", 10, dock).Ok);
 
-            Run(g, g.Econ.DeliveryTicks + 60 * 60);
+            Run(g, g.Econ.DeliveryRunTicks + 240 * 60);
 
             Assert.True(m.CompletedCrafts > 0);
             var onBelt = g.Belts.CaptureItems().Select(r => r.Item).ToList();
