@@ -173,13 +173,17 @@ namespace CircuitTycoon.Player
             if (cut < 0) return shown;
             string row = text.Substring(0, cut), inner = text.Substring(cut + 3);
             text = inner;
+            List<VisualElement> best = null;
+            // Of every element with that text, the one whose row is the narrowest: a window's own row, not the screen.
             foreach (var anchor in shown.Where(e => e is TextElement t && t.text == row))
                 for (var p = anchor.parent; p != null; p = p.parent)
                 {
                     var within = shown.Where(e => Ancestors(e).Contains(p)).ToList();
-                    if (find(within, inner) != null) return within;
+                    if (find(within, inner) == null) continue;
+                    if (best == null || within.Count < best.Count) best = within;
+                    break;
                 }
-            throw new ArgumentException("no row shown: " + row);
+            return best ?? throw new ArgumentException("no row shown: " + row);
         }
 
         private static IEnumerable<VisualElement> Ancestors(VisualElement e)
