@@ -248,12 +248,12 @@ namespace CircuitTycoon.Sim
             h.CartTicks = 0;
         }
 
-        /// <summary>The most pressing job first: a full output or an empty hopper, then hoppers half empty.</summary>
+        /// <summary>The most pressing job first: the fullest output or an empty hopper, then hoppers half empty.</summary>
         void Dispatch(StaffMember h)
         {
             if (StockRoom == null) return;
             for (int pass = 0; pass < 2; pass++)
-                foreach (var e in _entities.Values)
+                foreach (var e in _entities.Values.OrderByDescending(x => pass == 0 && x is Machine m ? m.OutputTotal : 0))
                 {
                     if (e.Paused || !FindJob(e, pass == 0, out var item, out int count, out bool collect)) continue;
                     if (e is Machine m && (!m.HandlerFed || IsBeltFed(m) || HasOutputBelt(m))) continue;
@@ -280,9 +280,11 @@ namespace CircuitTycoon.Sim
             switch (e)
             {
                 case Machine m when m.Recipe != null && m.HandlerFed:
-                    if (urgent && (m.OutputTotal >= CollectAt || m.OutputTotal > 0 && !m.Crafting && !m.HasInputs()))
+                    // Goods a customer order waits for are fetched at once.
+                    var ordered = m.Output.Keys.FirstOrDefault(i => ActiveOrders.Any(o => o.Item == i));
+                    if (urgent && (m.OutputTotal >= CollectAt || m.OutputTotal > 0 && !m.Crafting && !m.HasInputs() || ordered != null))
                     {
-                        item = m.Output.OrderByDescending(kv => kv.Value).First().Key;
+                        item = ordered ?? m.Output.OrderByDescending(kv => kv.Value).First().Key;
                         if (Collect(e, item, out count)) return collect = true;
                     }
                     foreach (var input in m.Recipe.Inputs)

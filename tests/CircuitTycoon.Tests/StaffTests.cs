@@ -62,6 +62,24 @@ namespace CircuitTycoon.Tests
         }
 
         [Fact]
+        public void HandlerFetchesGoodsAnOrderWaitsForAtOnce()
+        {
+            var g = GameState.NewGame(DefaultContent.Create());
+            while (!g.OrderOffers.Any(o => o.Item == "speaker")) g.DebugSkipToNextDay();
+            Assert.True(g.AcceptOrder(g.OrderOffers.First(o => o.Item == "speaker")).Ok);
+            g.DebugUnlockEverything();
+            Assert.True(g.Place("simple_assembler", new GridPos(2, 3), Direction.North, out var e).Ok);
+            g.SetMachineRecipe((Machine)e, "assemble_speaker");
+            g.DebugAddStock("copper_wire", 200);
+            g.DebugAddStock("magnet", 100);
+            g.DebugAddStock("speaker_cone", 100);
+            g.DebugHire(StaffRole.Handler, 3);
+
+            for (int t = 0; t < 20000 && g.Stockroom.Count("speaker") == 0; t++) g.Step();
+            Assert.InRange(g.Stockroom.Count("speaker"), 1, 24); // before a full load of 25 waits
+        }
+
+        [Fact]
         public void SaveRoundTripKeepsStaffResearchOrdersAndLand()
         {
             var g = GameState.NewGame(DefaultContent.Create());
