@@ -50,6 +50,27 @@ namespace CircuitTycoon.Tests
         }
 
         [Fact]
+        public void WalkModeStopsAtTheWallAndEscGoesBackWithNoMenu()
+        {
+            NewGame();
+            Do("point 5 4.5");
+            Do("key v");
+            Assert.True(Root.Walk.Active);
+            Do("down w");
+            Frames(240);
+            Do("up w");
+            // Walking north from (5, 4.5), the workbench at tile (4, 10) stops the walker in front of it.
+            Assert.InRange(Root.Walk.Position.z, 9f, 10f);
+
+            Do("key escape");
+            Assert.False(Root.Walk.Active);
+            Assert.Null(Root.UI.OpenWindowNow);
+            var tick = Root.Game.Tick;
+            Frames(30);
+            Assert.True(Root.Game.Tick > tick);
+        }
+
+        [Fact]
         public void HandBuildAtTheWorkbenchByDraggingPartsAndSoldering()
         {
             NewGame();

@@ -38,6 +38,7 @@ namespace CircuitTycoon.Game.UI
         private Tutorial _tutorial;
         private float _refreshTimer;
         private bool _gameOverShown;
+        private bool _wasWalking;
         private object _tooltipOwner;
 
         public Window OpenWindowNow { get { return _window; } }
@@ -407,7 +408,10 @@ namespace CircuitTycoon.Game.UI
             if (GameRoot.Rig != null) GameRoot.Rig.KeyboardBlocked = typing; // keep rotation/movement keys out of fields
             var walk = GameRoot.Walk;
             bool walking = walk != null && walk.Active;
-            if (!typing && !walking) HandleHotkeys();
+            // The frame that walking ends in still skips the hotkeys, so the Esc that left walk mode
+            // does not also open the menu, whichever Update runs first.
+            if (!typing && !walking && !_wasWalking) HandleHotkeys();
+            _wasWalking = walking;
             Ui.Show(_walkHud, walking);
             if (walking) _walkTarget.text = walk.LookingAt ?? "";
             _compass?.Tick();
