@@ -50,6 +50,19 @@ namespace CircuitTycoon.Tests
         }
 
         [Fact]
+        public void ManualRecipeCardsNameTheMachine()
+        {
+            NewGame();
+            // A new game without the tutorial opens the Manual; F1 closes it and opens it again.
+            Do("key f1");
+            Do("key f1");
+            Do("type radio");
+            var screen = Screen();
+            Assert.Contains("Make it in a Final Assembly Station", screen);
+            Assert.DoesNotMatch("Make it in a [a-z_]+\\n", screen);
+        }
+
+        [Fact]
         public void WalkModeStopsAtTheWallAndEscGoesBackWithNoMenu()
         {
             NewGame();

@@ -186,6 +186,8 @@ namespace CircuitTycoon.Game.UI
         /// </summary>
         string ItemName(string id) => Game.Content.TryGetItem(id, out var d) ? d.Name : id;
         string BuildingName(string id) => Game.Content.TryGetBuilding(id, out var d) ? d.Name : id;
+        // A machine recipe names a machine class, so the card names the first building that runs it.
+        string MachineName(RecipeDef r) => Game.Content.MachinesFor(r).FirstOrDefault()?.Name ?? r.Building;
 
         /// <summary>A recipe: the parts that go IN, an arrow,
         /// the thing that makes it (with its own picture), an arrow, and what comes OUT.</summary>
@@ -196,7 +198,7 @@ namespace CircuitTycoon.Game.UI
             bool byHand = r.Building == "workbench";
             var card = Ui.El("manual-recipe");
             card.Add(Ui.Text(byHand ? "Build it by hand at the Workbench"
-                                    : "Make it in a " + BuildingName(r.Building), "manual-recipe-title"));
+                                    : "Make it in a " + MachineName(r), "manual-recipe-title"));
             var line = Ui.Row("manual-recipe-line");
 
             var ins = Ui.El("manual-box", "manual-box-parts");
@@ -214,7 +216,7 @@ namespace CircuitTycoon.Game.UI
             var machPic = Resources.Load<Texture2D>("Icons/" + r.Building);
             if (machPic != null) mach.Add(Image(machPic, 44f, 44f));
             mach.Add(Ui.Text(byHand ? "Workbench"
-                                    : BuildingName(r.Building) + "\n" + (r.CraftTicks / 60f).ToString("0.#") + " s each", "manual-chip-label"));
+                                    : MachineName(r) + "\n" + (r.CraftTicks / 60f).ToString("0.#") + " s each", "manual-chip-label"));
             line.Add(mach);
 
             line.Add(Ui.Text("→", "manual-op"));
@@ -425,7 +427,7 @@ namespace CircuitTycoon.Game.UI
                     // This text is only for search: the description plus each recipe's machine and
                     // part names. The page itself is drawn by the delegate below.
                     string text = item.Description + " " + string.Join(" ", makes.Select(r =>
-                        BuildingName(r.Building) + " " + string.Join(" ", r.Inputs.Select(i => ItemName(i.Item)))));
+                        MachineName(r) + " " + string.Join(" ", r.Inputs.Select(i => ItemName(i.Item)))));
                     Add("How to make things", item.Name, text, s =>
                     {
                         var top = Ui.Row("manual-item-head");
