@@ -160,7 +160,10 @@ namespace CircuitTycoon.Sim
             var recipe = bench.StaffRecipe;
             if (!bench.StaffWorking)
             {
-                if (recipe.Inputs.Any(i => Stockroom.Count(i.Item) < i.Count)) return;
+                // A recipe that has left the hand recipes (a prototype whose research has ended) starts no
+                // new build: the bench goes back to the first, as AssignToBench gives a bench with none.
+                if (!HandRecipes.Contains(recipe)) recipe = bench.StaffRecipe = HandRecipes.FirstOrDefault();
+                if (recipe == null || recipe.Inputs.Any(i => Stockroom.Count(i.Item) < i.Count)) return;
                 foreach (var i in recipe.Inputs) Stockroom.TryRemove(i.Item, i.Count);
                 bench.StaffWorking = true;
                 bench.StaffProgress = 0;

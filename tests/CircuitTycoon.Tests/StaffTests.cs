@@ -35,6 +35,31 @@ namespace CircuitTycoon.Tests
         }
 
         [Fact]
+        public void AnAssemblerBuildsPrototypesOnlyWhileTheirResearchRuns()
+        {
+            var g = GameState.NewGame(DefaultContent.Create());
+            g.DebugCompleteResearch("smt_assembly");
+            g.DebugGrantCash(Money.Dollars(100_000));
+            Assert.True(g.StartResearch("product_assembly").Ok);
+            var def = g.Research.Active;
+            for (int t = 0; t < def.DurationTicks + 10; t++) g.Step();
+            var bench = g.World.At<WorkbenchEntity>(GameState.StartingWorkbenchPos);
+            g.DebugHire(StaffRole.Assembler, 3);
+            Assert.True(g.AssignToBench(g.Staff.Single(), bench).Ok);
+            Assert.True(g.SetBenchRecipe(bench, def.PrototypeRecipe).Ok);
+            foreach (var i in bench.StaffRecipe.Inputs) g.DebugAddStock(i.Item, i.Count * (def.PrototypeCount + 3));
+            var part = bench.StaffRecipe.Inputs[0];
+
+            // The research's time is done, so the assembler's prototypes complete it.
+            for (int t = 0; t < 20000 && g.Research.Active != null; t++) g.Step();
+            Assert.True(g.Research.IsCompleted("product_assembly"));
+            for (int t = 0; t < 20000; t++) g.Step();
+            // A build already under way may finish; no other one starts.
+            Assert.True(g.Stockroom.Count(part.Item) >= part.Count);
+            Assert.Contains(bench.StaffRecipe, g.HandRecipes);
+        }
+
+        [Fact]
         public void HandlerCartsPartsToAMachineAndItsOutputBack()
         {
             var g = GameState.NewGame(DefaultContent.Create());
