@@ -161,7 +161,12 @@ namespace UnityEngine
 
     public static class Debug
     {
+        // A Debug build of the player (as `dotnet run` makes) stands in for Unity's development build.
+#if DEBUG
+        public static bool isDebugBuild => true;
+#else
         public static bool isDebugBuild => false;
+#endif
 
         public static void Log(object m) => Console.WriteLine(m);
         public static void LogWarning(object m) => Console.WriteLine("[Warning] " + m);

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using CircuitTycoon.Game;
 using CircuitTycoon.Sim;
+using UnityEngine;
 using Xunit;
 
 namespace CircuitTycoon.Tests
@@ -37,6 +38,29 @@ namespace CircuitTycoon.Tests
             Do("key f9");
             Assert.NotSame(saved, Root.Game);
             Assert.Equal(7, Root.Game.Stockroom.Count("magnet"));
+        }
+
+        [Fact]
+        public void AltDTurnsOnDeveloperModeWithItsToolsAndNotes()
+        {
+            void AltD() { Do("down leftAlt"); Do("key d"); Do("up leftAlt"); }
+            AltD();
+            Assert.True(Root.DeveloperMode);
+            NewGame();
+            long cash = Root.Game.Finance.Cash;
+            Do("key backquote");
+            Do("click +$10,000");
+            Assert.Equal(cash + Money.Dollars(10_000), Root.Game.Finance.Cash);
+
+            var notes = Path.Combine(Application.persistentDataPath, "DevNotes", "notes.md");
+            Do("key f8");
+            Do("click Save note");
+            Assert.False(File.Exists(notes));
+            Do("type Belts should be cheaper");
+            Do("click Save note");
+            Assert.Contains("Belts should be cheaper", File.ReadAllText(notes));
+            AltD();
+            Assert.False(Root.DeveloperMode);
         }
 
         [Fact]
