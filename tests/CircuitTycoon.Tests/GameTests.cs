@@ -1,7 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using CircuitTycoon.Game;
+using CircuitTycoon.Game.View;
 using CircuitTycoon.Sim;
+using CircuitTycoon.Sim.Machines;
 using UnityEngine;
 using Xunit;
 
@@ -61,6 +64,104 @@ namespace CircuitTycoon.Tests
             Assert.Contains("Belts should be cheaper", File.ReadAllText(notes));
             AltD();
             Assert.False(Root.DeveloperMode);
+        }
+
+        [Fact]
+        public void SpacePausesAndAFasterSpeedRunsMoreTicks()
+        {
+            NewGame();
+            long Ticks(int frames) { long at = Root.Game.Tick; Frames(frames); return Root.Game.Tick - at; }
+            Do("key space");
+            Assert.Equal(0, Ticks(30));
+            Do("key space");
+            long atOne = Ticks(30);
+            Assert.True(atOne > 0);
+            Do("click 3x");
+            Assert.True(Ticks(30) > atOne);
+        }
+
+        [Fact]
+        public void TheCompanySignRenamesTheCompany()
+        {
+            NewGame();
+            Do("key escape");
+            Frames(60);
+            // The ground point behind the sign, seen from the camera, puts the pointer on the sign.
+            var board = UnityEngine.Object.FindFirstObjectByType<SignText>().GetComponent<BoxCollider>();
+            var sign = board.transform.position + board.transform.rotation * board.center;
+            var eye = Camera.main.transform.position;
+            var ground = eye + (sign - eye) * (eye.y / (eye.y - sign.y));
+            Do(FormattableString.Invariant($"point {ground.x} {ground.z}"));
+            Do("down left");
+            Do("up left");
+            Assert.Contains("Company Name", Screen());
+
+            string name = Root.Game.CompanyName;
+            Do("type  ");
+            Do("click Rename");
+            Assert.Contains("The name can't be empty.", Screen());
+            Assert.Equal(name, Root.Game.CompanyName);
+            Do("type Volt & Sons");
+            Do("click Rename");
+            Assert.Equal("Volt & Sons", Root.Game.CompanyName);
+            Frames(1);
+            Assert.Contains("Volt & Sons | Click to rename your company", Screen());
+        }
+
+        [Fact]
+        public void SetupKeepsASettingAcrossARestart()
+        {
+            Do("click Setup");
+            Do("choose Quality > Low");
+            Dispose();
+            new GameObject("GameRoot").AddComponent<GameRoot>();
+            Frames(2);
+            Do("click Setup");
+            Assert.Contains("Quality: Low", Screen());
+            Do("choose Quality > High");
+        }
+
+        [Fact]
+        public void TheFirstTableRadioEndsTheDemoOnce()
+        {
+            NewGame();
+            var g = Root.Game;
+            g.DebugUnlockEverything();
+            g.DebugGrantCash(Money.Dollars(10_000));
+            Assert.True(g.Place("final_assembly", new GridPos(2, 3), Direction.North, out var e).Ok);
+            var station = (Machine)e;
+            Assert.True(g.SetMachineRecipe(station, "assemble_radio").Ok);
+            foreach (var i in station.Recipe.Inputs) station.Input[i.Item] = i.Count;
+            int reached = 0;
+            g.DemoEndReached += () => reached++;
+            for (int t = 0; t < 1200 && reached == 0; t++) g.Step();
+            Frames(1);
+            Assert.Equal(1, reached);
+            Assert.Contains("Thanks for playing!", Screen());
+            Assert.Equal(0, Root.Speed);
+
+            Do("click OK, keep playing");
+            Assert.Equal(1, Root.Speed);
+            Do("key f5");
+            Do("key f9");
+            Root.Game.DemoEndReached += () => reached++;
+            Frames(120);
+            Assert.Equal(1, reached);
+            Assert.DoesNotContain("Thanks for playing!", Screen());
+        }
+
+        [Fact]
+        public void SellInTheStorageWindowPaysTheMarketPriceAndLowersIt()
+        {
+            NewGame();
+            var g = Root.Game;
+            g.DebugAddStock("simple_board", 3);
+            long price = g.Market.PriceOf("simple_board"), cash = g.Finance.Cash;
+            Do("key i");
+            Do("click Simple Circuit Board > Sell 1");
+            Assert.Equal(cash + price, g.Finance.Cash);
+            Assert.Equal(2, g.Stockroom.Count("simple_board"));
+            Assert.True(g.Market.PriceOf("simple_board") < price);
         }
 
         [Fact]
