@@ -252,7 +252,7 @@ namespace CircuitTycoon.Sim
                 return false;
             }
             if (_g.HandCraftedCount >= need) return true;
-            // Builds go board, board, speaker, repeating, by the count of builds finished here.
+            // Builds go board, board, speaker, repeating, by the count of builds the Autopilot finished.
             var recipe = _g.Content.Recipe(_handBuilt % 3 == 2 ? "hand_speaker" : "hand_simple_board");
             Stock(recipe, 3);
             if (_g.BeginHandCraft(recipe.Id).Ok)
@@ -729,6 +729,7 @@ namespace CircuitTycoon.Sim
                     var name = _g.Content.Recipe(_g.ActiveHandCraft).Name;
                     _g.FinishHandCraft();
                     _handDoneAt = -1;
+                    _handBuilt++;
                     if (name.StartsWith("Prototype", StringComparison.OrdinalIgnoreCase) ||
                         name.Contains("rototype"))
                     { Say($"Hand-built a {name}."); }

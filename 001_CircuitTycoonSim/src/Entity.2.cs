@@ -119,8 +119,8 @@ namespace CircuitTycoon.Sim
 
         public static IEnumerable<PlacedPort> Placed(Entity e) => Placed(e.Def, e.Origin, e.Facing);
 
-        /// <summary>What a belt at <paramref name="tile"/> feeds a port on: one that travels opposite the
-        /// port's way points into it. Where several do at once the lowest slot wins.</summary>
+        /// <summary>What a belt travelling into <paramref name="tile"/> feeds a port on: one that travels
+        /// opposite the port's way points into it. Where several do at once the lowest slot wins.</summary>
         public static bool HasInputAt(Entity e, GridPos tile, Direction beltTravel, out int slot)
         {
             // Ports come in definition order, so the first match is the lowest index.

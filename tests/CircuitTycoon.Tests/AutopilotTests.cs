@@ -24,6 +24,8 @@ namespace CircuitTycoon.Tests
             Assert.True(g.TotalSold("speaker") >= 50,
                 $"Day {g.Day}, step '{pilot.CurrentStep}', cash {Money.Format(g.Finance.Cash)}:\n" + string.Join("\n", said.GetRange(System.Math.Max(0, said.Count - 15), System.Math.Min(15, said.Count))));
             Assert.Empty(pilot.Problems);
+            // The unlock step hand-builds two boards to every speaker.
+            Assert.Contains(said, s => s.StartsWith("Building a Speaker by hand"));
         }
     }
 }

@@ -46,7 +46,7 @@ namespace CircuitTycoon.Tests
             Root.SetSpeed(3);
             var stop = CityView.WarehouseStop.Value;
             bool There() => Root.Trucks.Trucks.Any(t => t != null && t.Transfer != null
-                && Vector3.Distance(t.transform.position, stop) < 0.5f);
+                && Vector3.Distance(t.transform.position, stop) < 0.5f && t.AtStop);
             for (var i = 0; i < 1200 && !There(); i++) Frames(1);
             Assert.True(There());
         }
