@@ -14,7 +14,7 @@ namespace UnityEngine.Rendering
 
     public sealed class VolumeProfile : ScriptableObject
     {
-        internal readonly List<VolumeComponent> components = new List<VolumeComponent>();
+        public readonly List<VolumeComponent> components = new List<VolumeComponent>();
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {

@@ -85,6 +85,8 @@ namespace CircuitTycoon.Game.UI
                 _nav.Add(Ui.Btn(chapter, () => { _chapter = c; _search.value = ""; ShowCurrent(); }, "manual-chapter"));
             }
             layout.Add(side);
+            // A chapter kept from a game that has no topics now goes back to the first one.
+            if (_topics.All(t => t.Chapter != _chapter)) _chapter = Chapters[0];
 
             _scroll = new ScrollView(ScrollViewMode.Vertical);
             _scroll.AddToClassList("manual-content");

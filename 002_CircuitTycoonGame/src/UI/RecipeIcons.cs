@@ -267,10 +267,10 @@ namespace CircuitTycoon.Game.UI
         /// <summary>Removes every chip and forgets the tracked entities.</summary>
         public void Clear()
         {
-            // The tooltip is not hidden here, only the hover reference is reset.
+            // A hovered chip's tooltip goes with it, as no leave event will come.
             foreach (Icon icon in _icons.Values) icon.Element?.RemoveFromHierarchy();
             _icons.Clear();
-            _hovered = null;
+            if (_hovered != null) Unhover();
         }
 
         private sealed class Icon

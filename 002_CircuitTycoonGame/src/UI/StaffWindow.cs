@@ -23,7 +23,7 @@ namespace CircuitTycoon.Game.UI
         // Who is here, at what skill, on what, with who waiting: rebuild when any of that changes, not every second.
         private string Signature() =>
             string.Join(",", Game.Staff.Select(s => $"{s.Id}:{s.Skill}:{s.AssignedTo}:{s.Cart}")) + "|" +
-            string.Join(",", Game.Applicants.Select(a => a.Name));
+            string.Join(",", Game.Applicants.Select(a => a.Name)) + "|" + Game.Research.Active?.Id;
 
         public override void Rebuild()
         {

@@ -175,11 +175,11 @@ namespace CircuitTycoon.Game.UI
         /// <summary>Back to no badges at all, for when the world is rebuilt.</summary>
         public void Clear()
         {
-            // Removes the badge elements, empties the table and clears the hover reference so the
-            // world can be rebuilt.
+            // Removes the badge elements, empties the table and hides a hovered badge's tooltip so
+            // the world can be rebuilt.
             foreach (var badge in _badges.Values) badge.Element?.RemoveFromHierarchy();
             _badges.Clear();
-            _hovered = null;
+            if (_hovered != null) Unhover();
         }
 
         private sealed class Badge

@@ -193,8 +193,9 @@ namespace CircuitTycoon.Game.View
                 if (_leftPressed && !LeftDragged && (pos - _leftPressPos).magnitude > DragThreshold)
                     LeftDragged = true;
 
-                // Anchor the grab point on press.
-                if (mouse.middleButton.wasPressedThisFrame && !PointerOverUI)
+                // Anchor the grab point on press, over the UI too, so the frames after it pan from
+                // the ground under the press.
+                if (mouse.middleButton.wasPressedThisFrame)
                     GroundPoint(pos, out _lastDragPoint);
 
                 // Middle-drag or left-drag pan. A middle press that starts over the UI

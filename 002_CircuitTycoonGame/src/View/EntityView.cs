@@ -29,7 +29,7 @@ namespace CircuitTycoon.Game.View
         public void Rebuild()
         {
             // Destroy is deferred to the end of the frame, so the old body's renderers would still
-            // be found below; the GetComponentsInChildren call that follows can pick them up too.
+            // be found below; renderers are therefore collected from the new Body alone.
             if (Body != null) Destroy(Body.gameObject);
             Body = new GameObject("Body").transform;
             Body.SetParent(transform, false);
@@ -40,7 +40,7 @@ namespace CircuitTycoon.Game.View
             Build();
             // Renderers are collected after Build so the highlight and the height cover every
             // piece added.
-            _renderers = GetComponentsInChildren<Renderer>();
+            _renderers = Body.GetComponentsInChildren<Renderer>();
             float top = 0.2f;
             // Height is measured from the root, with 0.2 as the floor for very flat models.
             foreach (var r in _renderers) top = Mathf.Max(top, r.bounds.max.y - transform.position.y);

@@ -19,6 +19,7 @@ namespace CircuitTycoon.Game.View
         readonly List<GameObject> _tiles = new List<GameObject>();
         GameState _game;
         Material _ownedMaterial;
+        Mesh _outline;
         bool _forSale = true;
 
         public static GroundView Create(GameState game, Transform parent, bool forSaleOutlines = true)
@@ -45,8 +46,9 @@ namespace CircuitTycoon.Game.View
 
         public void Rebuild()
         {
-            // Destroys the outline object too, because it is kept in the same list.
+            // Destroys the outline object too, because it is kept in the same list, and its mesh.
             foreach (var t in _tiles) Destroy(t);
+            if (_outline != null) Destroy(_outline);
             _tiles.Clear();
             foreach (var chunk in _game.Land.Owned)
                 AddChunk(chunk, _ownedMaterial, FloorY, "Owned");
@@ -110,7 +112,7 @@ namespace CircuitTycoon.Game.View
                 }
             }
             // 32-bit indices, because a large frontier can go past 65,535 vertices in one mesh.
-            var mesh = new Mesh { name = "ForSaleOutline", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+            var mesh = _outline = new Mesh { name = "ForSaleOutline", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             mesh.SetVertices(verts);
             mesh.SetTriangles(indices, 0);
             mesh.RecalculateNormals();

@@ -38,6 +38,7 @@ namespace CircuitTycoon.Game.View
         private float _t;
         private float _accumulator;
         private Volume _volume;
+        private VolumeProfile _profile;
         private DepthOfField _dof;
 
 
@@ -102,7 +103,7 @@ namespace CircuitTycoon.Game.View
 
         private void BuildLook()
         {
-            var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+            var profile = _profile = ScriptableObject.CreateInstance<VolumeProfile>();
             profile.name = "ShowcaseLook";
             // The volume profile is built in code and owned by this object; the focus distance is
             // rewritten every frame in Update.
@@ -296,6 +297,8 @@ namespace CircuitTycoon.Game.View
         private void OnDestroy()
         {
             if (Current == this) Current = null;
+            // The look's profile and its effects were made in code for this showcase alone.
+            if (_profile != null) { foreach (var c in _profile.components) Destroy(c); Destroy(_profile); }
         }
     }
 }

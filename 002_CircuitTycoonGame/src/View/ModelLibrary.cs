@@ -234,9 +234,9 @@ namespace CircuitTycoon.Game.View
             }
             bool convention = spec == null;	/* Without a manifest entry the pack's name conventions apply: `_cutout` slots are cut out and `M_tint_RRGGBB` slots take that colour. */
             if (convention && slot.EndsWith("_cutout")) MakeCutout(result);
-            // The slot must be longer than 13 characters; the six hex digits sit right after the
+            // The slot must be at least 13 characters; the six hex digits sit right after the
             // 7-character prefix, e.g. M_tint_FF8000 gives orange.
-            if (convention && slot.StartsWith("M_tint_") && slot.Length > 13
+            if (convention && slot.StartsWith("M_tint_") && slot.Length >= 13
                 && result.HasProperty("_BaseColor")
                 && uint.TryParse(slot.Substring(7, 6), NumberStyles.HexNumber, null, out uint rgb))
             {

@@ -73,8 +73,13 @@ namespace CircuitTycoon.Game.View
         {
             _dirty = false;
             // Destroy only takes effect at the end of the frame, so the old children stay listed
-            // until then. Counting down keeps every index valid while the loop runs.
-            for (var i = transform.childCount - 1; i >= 0; i--) Destroy(transform.GetChild(i).gameObject);
+            // until then. Counting down keeps every index valid while the loop runs. Each band's
+            // mesh was made for it, so it goes too.
+            for (var i = transform.childCount - 1; i >= 0; i--)
+            {
+                Destroy(transform.GetChild(i).GetComponent<MeshFilter>().sharedMesh);
+                Destroy(transform.GetChild(i).gameObject);
+            }
             // Clearing the lanes first keeps Ready false if the land has no main loop and the
             // method returns early.
             Anticlockwise = Clockwise = null;

@@ -258,7 +258,7 @@ namespace CircuitTycoon.Game.View
                 // Sinking each hill by 0.45 of its height leaves only its top above the ground.
                 // The yaw turns its long side to face the centre.
                 _hills.Matrices.Add(Matrix4x4.TRS(p + Vector3.down * h * 0.45f,
-                    Quaternion.Euler(0, -a * Mathf.Rad2Deg, 0), new Vector3(w, h, w * 0.5f)));
+                    Quaternion.Euler(0, 90f - a * Mathf.Rad2Deg, 0), new Vector3(w, h, w * 0.5f)));
             }
         }
 

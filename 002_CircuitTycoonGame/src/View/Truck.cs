@@ -145,9 +145,10 @@ namespace CircuitTycoon.Game.View
 
     /// <summary>
     /// In timed mode departure follows the clock alone, so a replay seek reports it at once; in
-    /// live mode it needs the dwell to have counted down.
+    /// live mode it needs the dwell to have counted down. A multi-stop truck has departed while it
+    /// drives on from a stop it reached.
     /// </summary>
-    public bool Departed => _timed ? _clock >= _approachTime + _dwellLeft : _arrived && _dwellLeft <= 0f;
+    public bool Departed => _stops != null ? _arrived && _stopPhase % 2 == 0 : _timed ? _clock >= _approachTime + _dwellLeft : _arrived && _dwellLeft <= 0f;
     public bool Finished { get; private set; }
 
     public void Init(List<Vector3> path, int stopIndex, Vector3 stop, bool shipping,
@@ -198,7 +199,8 @@ namespace CircuitTycoon.Game.View
         : transfer.DockId != 0 ? "loading dock" : "stock room";
       var model = ModelLibrary.Instantiate(Shipping ? "truck_shipping" : "truck_parts", transform);
       if (model == null)
-        Palette.Box("Truck", transform, new Vector3(0, 0.5f, 0), new Vector3(0.9f, 1.0f, 2.2f), 0x1565C0u);
+        Palette.Box("Truck", transform, new Vector3(0, 0.5f, 0), new Vector3(0.9f, 1.0f, 2.2f),
+          Shipping ? 0xEF6C00u : 0x1565C0u);
       else model.transform.localScale = Vector3.one * Scale;
       _renderers = GetComponentsInChildren<Renderer>();
       Place(0, snap: true);
